@@ -52,7 +52,11 @@ namespace SWAMIHelper2 {
 			// 
 			// comm
 			// 
-			this.comm.DiscardNull = true;
+			try {
+				this.comm.DiscardNull = true;
+			} catch (System.NotImplementedException) {
+				// Mono's SerialPort has no DiscardNull.
+			}
 			this.comm.DtrEnable = true;
 			this.comm.RtsEnable = true;
 			this.comm.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.comm_DataReceived);

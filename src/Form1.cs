@@ -165,7 +165,35 @@ namespace SWAMIHelper2
             socketthread = new Thread(new ThreadStart(run3));
             socketthread.Start();
 
+            // Mono's SerialPort never raises DataReceived, so there the port is polled instead.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                Thread commpollthread = new Thread(new ThreadStart(pollComm));
+                commpollthread.IsBackground = true;
+                commpollthread.Start();
+            }
+
             connectGT();
+        }
+
+        private void pollComm()
+        {
+            while (true)
+            {
+                try
+                {
+                    if (this.comm.IsOpen && this.comm.BytesToRead > 0)
+                    {
+                        comm_DataReceived(this.comm, null);
+                        continue;
+                    }
+                }
+                catch (Exception exp)
+                {
+
+                }
+                Thread.Sleep(20);
+            }
         }
 
         private void checkVirtualCom()
