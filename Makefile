@@ -10,4 +10,4 @@ build/lib%.so: stubs/%.c
 	gcc -shared -fPIC -O2 -Wall -o $@ $< -ldl
 
 test: all
-	mono $(XUNIT) build/SWAMIHelper2.Tests.dll
+	xvfb-run -a mono $(XUNIT) build/SWAMIHelper2.Tests.dll -noshadow
