@@ -32,7 +32,8 @@ namespace SWAMIHelper2.Tests
 
         public Part StartServer()
         {
-            return Server = Start("python3", "-u stubs/server.py " + Port + " " + WebPort + " stubs/sample");
+            return Server = Start("python3", "-u " + Path.Combine(Root, "stubs/server.py") + " " + Port + " " + WebPort
+                + " " + Path.Combine(Root, "stubs/sample"));
         }
 
         public Part StartDevice()
@@ -49,7 +50,7 @@ namespace SWAMIHelper2.Tests
         private Part Start(string program, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, arguments);
-            info.WorkingDirectory = program == "mono" || arguments.Contains("device.py") ? Folder : Root;
+            info.WorkingDirectory = Folder;
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
