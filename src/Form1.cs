@@ -134,10 +134,10 @@ namespace SWAMIHelper2
                 String[] strs = args[0].Split(',');
                 try
                 {
-                    this.uid = Int16.Parse(strs[0].Substring(14, strs[0].Length - 14));
-                    this.port = Int16.Parse(strs[1]);
+                    this.uid = int.Parse(strs[0].Substring(14, strs[0].Length - 14));
+                    this.port = int.Parse(strs[1]);
                     this.hostname = strs[2].Replace("/", "");
-                    this.web_port = Int16.Parse(strs[3].Replace("/", ""));
+                    this.web_port = int.Parse(strs[3].Replace("/", ""));
                 }
                 catch (Exception exp)
                 {
@@ -468,6 +468,7 @@ namespace SWAMIHelper2
                                 case FUNCTION_WAYPOINT_UPDATE_TRIGGER:
                                     System.Threading.Thread.Sleep(6000);
                                     course_index = 0;
+                                    waypoints.Clear();
                                     getwaypointTableCommands(waypointsTable[course_index]);
                                     holeIndex = 0;
                                     comm.Write(command.Holes[holeIndex], 0, command.Holes[holeIndex].Length);
@@ -516,6 +517,7 @@ namespace SWAMIHelper2
                                     percent_map = 100;
                                     socketSend("AA730452" + percent_map + "0055");
                                     course_index = 0;
+                                    waypointsTable.Clear();
                                     thd2 = null;
                                     break;
 
@@ -558,6 +560,10 @@ namespace SWAMIHelper2
                     Thread.Sleep(10);
                     this.m_sock.Close();
                 }
+                else if (this.m_sock != null)
+                {
+                    this.m_sock.Close();
+                }
 
                 m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -580,7 +586,7 @@ namespace SWAMIHelper2
             }
             catch (Exception exp)
             {
-
+                Thread.Sleep(5000);
             }
             Cursor.Current = currentCursor;
         }
@@ -715,10 +721,14 @@ namespace SWAMIHelper2
                     Console.WriteLine("Client {0}, disconnected", sock.RemoteEndPoint);
                     sock.Shutdown(SocketShutdown.Both);
                     sock.Close();
+                    isSocketConnect = false;
+                    socketthread = new Thread(new ThreadStart(run3));
+                    socketthread.Start();
                 }
             }
             catch (Exception ex)
             {
+                sock.Close();
                 isSocketConnect = false;
                 socketthread = null;
                 m_sock = null;

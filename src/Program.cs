@@ -47,12 +47,10 @@ namespace SWAMIHelper2
             {
                 if (process.Id != current.Id)
                 {
-                    // This compares this assembly's own path with this process's own main module,
-                    // not with the other process's path, so any other process of the same name
-                    // counts.
+                    // Another process of the same name counts only when it runs this same file.
                     if (Assembly.GetExecutingAssembly().
                          Location.Replace("/", "\\") ==
-                       current.MainModule.FileName)
+                       process.MainModule.FileName)
                     {
                         return process;
                     }

@@ -76,18 +76,18 @@ namespace SWAMIHelper2
         public static System.Text.StringBuilder GetFileContent(string path)
         {
             System.Text.StringBuilder fileContent = new System.Text.StringBuilder();
-            IntPtr pFile = CreateFile(path, 0xC0000000, FileShare.ReadWrite, IntPtr.Zero
+            IntPtr pFile = CreateFile(path, GENERIC_READ, FileShare.ReadWrite, IntPtr.Zero
                         , FileMode.Open, 0x08000000 | 0x80, IntPtr.Zero);
             // CreateFile returns INVALID_HANDLE_VALUE (-1) on failure. In that case the method
             // returns an empty builder.
             if (-1 != (int)pFile)
             {
                 // Maximum size 0 and 0 maps the whole current file. The mapping is created
-                // read-write, matching the read-write access requested from CreateFile.
+                // read-only, matching the read access requested from CreateFile.
                 IntPtr pMapFile = CreateFileMapping(
                     pFile
                     , IntPtr.Zero
-                    , 0x04
+                    , 0x02
                     , 0
                     , 0
                     , "~MappingTemp");
@@ -98,6 +98,7 @@ namespace SWAMIHelper2
                     // View offsets passed to MapViewOfFile must be multiples of this granularity.
                     // Each full view is 1000 * granularity, so every offset stays aligned.
                     uint dwGran = stSysInfo.dwAllocationGranularity;
+                    Decoder decoder = System.Text.Encoding.GetEncoding("gb2312").GetDecoder();
 
 
                     uint higSize = 0;
@@ -117,32 +118,36 @@ namespace SWAMIHelper2
                     {
                         IntPtr pView = MapViewOfFile(
                             pMapFile
-                            , 0x0002 | 0x0004 | 0x0001
-                            , offset, offset & 0xffffffff
+                            , FILE_MAP_READ
+                            , 0, offset
                             , iViewSize);
 
                         if (pView == IntPtr.Zero)
                         {
-                            // If a view fails to map, the text read so far is returned and the
-                            // mapping handle stays open.
+                            // If a view fails to map, the text read so far is returned.
+                            CloseHandle(pMapFile);
                             return fileContent;
                         }
                         else
                         {
                             byte[] buffer = new byte[iViewSize];
                             Marshal.Copy(pView, buffer, 0, (int)iViewSize);
-                            // Each view is decoded as GB2312 on its own, so a two-byte character
-                            // split across a view boundary decodes incorrectly.
-                            fileContent.Append(System.Text.Encoding.GetEncoding("gb2312").GetString(buffer));
+                            // One decoder reads all views, so a two-byte character split across a
+                            // view boundary is kept whole.
+                            char[] chars = new char[iViewSize + 1];
+                            fileContent.Append(chars, 0, decoder.GetChars(buffer, 0, (int)iViewSize, chars, 0));
                             UnmapViewOfFile(pView);
                             offset += iViewSize;
-                            // Once less than a full view remains, iViewSize is still the full view
-                            // size, so this unsigned subtraction wraps around instead of reaching
-                            // zero.
                             fileSize -= iViewSize;
+                            // The last view holds only what remains.
+                            if (fileSize < iViewSize) iViewSize = fileSize;
                         }
                     }
                     CloseHandle(pMapFile);
+                }
+                else
+                {
+                    CloseHandle(pFile);
                 }
             }
             return fileContent;

@@ -81,11 +81,13 @@ void *MapViewOfFile(intptr_t mapping, uint32_t access, uint32_t offset_high, uin
 	void *view;
 	int i;
 
-	if (size == 0) {
-		if (fstat((int)mapping, &st) < 0 || st.st_size <= offset)
-			return NULL;
+	if (fstat((int)mapping, &st) < 0 || st.st_size <= offset)
+		return NULL;
+	if (size == 0)
 		size = (uint32_t)(st.st_size - offset);
-	}
+	/* As on Windows, a view may not reach past the end of the mapping. */
+	if ((uint64_t)offset + size > (uint64_t)st.st_size)
+		return NULL;
 	for (i = 0; i < MAX_VIEWS && views[i].address; i++)
 		;
 	if (i == MAX_VIEWS)

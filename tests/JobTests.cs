@@ -23,6 +23,9 @@ namespace SWAMIHelper2.Tests
                 run.StartHelper(1234);
                 Thread.Sleep(3000);
                 run.StartServer().WaitFor("aa73043012340055");
+                // A server that closes the connection is connected to again once it listens.
+                run.Server.Stop();
+                run.StartServer().WaitFor("aa73043012340055");
             }
         }
 
@@ -103,6 +106,11 @@ namespace SWAMIHelper2.Tests
                 List<string> decoded = run.Device.Lines.SkipWhile(line => line != "connect: COM3").Skip(1).ToList();
                 Assert.Equal(ExpectedUpdate(), decoded);
                 AssertRisesTo100(run.Server.Lines, "AA730452", 1);
+                // A second update in the same session sends the same again, and no more.
+                run.Server.Type("update sample");
+                run.Device.WaitFor("table update trigger", 120, 2);
+                decoded = run.Device.Lines.SkipWhile(line => line != "table update trigger").Skip(1).ToList();
+                Assert.Equal(ExpectedUpdate(), decoded);
             }
         }
 

@@ -67,7 +67,7 @@ namespace SWAMIHelper2.Tests
         }
 
         /// <summary>
-        /// A port that is free now, below 32768: the helper reads its ports as Int16.
+        /// A port that is free now.
         /// </summary>
         private static int FreePort()
         {
@@ -137,18 +137,18 @@ namespace SWAMIHelper2.Tests
         }
 
         /// <summary>
-        /// Waits for a line that starts with text and fails the test when none comes in time.
+        /// Waits for count lines that start with text and fails the test when they don't come in time.
         /// </summary>
-        public void WaitFor(string text, int seconds = 20)
+        public void WaitFor(string text, int seconds = 20, int count = 1)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             lock (lines)
             {
-                while (!lines.Any(line => line.StartsWith(text)) && DateTime.Now < end)
+                while (lines.Count(line => line.StartsWith(text)) < count && DateTime.Now < end)
                 {
                     Monitor.Wait(lines, 200);
                 }
-                Assert.True(lines.Any(line => line.StartsWith(text)), "no line '" + text + "' in:\n" + string.Join("\n", lines));
+                Assert.True(lines.Count(line => line.StartsWith(text)) >= count, "no line '" + text + "' in:\n" + string.Join("\n", lines));
             }
         }
 

@@ -36,6 +36,17 @@ namespace SWAMIHelper2.Tests
             // Form1 joins its paths with backslashes.
             Assert.Equal(text, ReadMap.GetFileContent(folder + "\\gb.txt").ToString());
             Assert.Equal("", ReadMap.GetFileContent(folder + "\\missing.txt").ToString());
+            // A file over one view (1000 units of 64 KB) and not a whole number of views is read whole.
+            using (FileStream file = new FileStream(Path.Combine(folder, "big.txt"), FileMode.Create))
+            {
+                file.SetLength(65536000);
+                file.Seek(0, SeekOrigin.End);
+                file.Write(Encoding.ASCII.GetBytes("tail"), 0, 4);
+            }
+            StringBuilder big = ReadMap.GetFileContent(folder + "\\big.txt");
+            Assert.Equal(65536004, big.Length);
+            Assert.Equal("tail", big.ToString(65536000, 4));
+            File.Delete(Path.Combine(folder, "big.txt"));
         }
     }
 }
