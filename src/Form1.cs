@@ -95,7 +95,7 @@ namespace SWAMIHelper2
         private string holeStr = "";
         private string parStr = "";
 
-        private Thread thd2;
+        private Thread mapthread;
 
         private Thread theappthread;
         private string firmware_content = "";
@@ -162,7 +162,7 @@ namespace SWAMIHelper2
             IDeviceNotifier usbDeviceNotifier = DeviceNotifier.OpenDeviceNotifier();
             usbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent;
 
-            socketthread = new Thread(new ThreadStart(run3));
+            socketthread = new Thread(new ThreadStart(socketConnectLoop));
             socketthread.Start();
 
             // Mono's SerialPort never raises DataReceived, so there the port is polled instead.
@@ -518,7 +518,7 @@ namespace SWAMIHelper2
                                     socketSend("AA730452" + percent_map + "0055");
                                     course_index = 0;
                                     waypointsTable.Clear();
-                                    thd2 = null;
+                                    mapthread = null;
                                     break;
 
                                 default:
@@ -540,7 +540,7 @@ namespace SWAMIHelper2
             }));
         }
 
-        private void run3()
+        private void socketConnectLoop()
         {
             while (!isSocketConnect)
             {
@@ -635,7 +635,7 @@ namespace SWAMIHelper2
                 isSocketConnect = false;
                 socketthread = null;
                 m_sock = null;
-                socketthread = new Thread(new ThreadStart(run3));
+                socketthread = new Thread(new ThreadStart(socketConnectLoop));
                 socketthread.Start();
             }
         }
@@ -722,7 +722,7 @@ namespace SWAMIHelper2
                     sock.Shutdown(SocketShutdown.Both);
                     sock.Close();
                     isSocketConnect = false;
-                    socketthread = new Thread(new ThreadStart(run3));
+                    socketthread = new Thread(new ThreadStart(socketConnectLoop));
                     socketthread.Start();
                 }
             }
@@ -732,7 +732,7 @@ namespace SWAMIHelper2
                 isSocketConnect = false;
                 socketthread = null;
                 m_sock = null;
-                socketthread = new Thread(new ThreadStart(run3));
+                socketthread = new Thread(new ThreadStart(socketConnectLoop));
                 socketthread.Start();
             }
         }
@@ -821,11 +821,11 @@ namespace SWAMIHelper2
 
                 if (this.comm.IsOpen)
                 {
-                    this.thd2 = null;
-                    if (thd2 == null)
+                    this.mapthread = null;
+                    if (mapthread == null)
                     {
-                        thd2 = new Thread(Run2);
-                        thd2.Start();
+                        mapthread = new Thread(ReadAndSendMaps);
+                        mapthread.Start();
                     }
                 }
             }
@@ -835,7 +835,7 @@ namespace SWAMIHelper2
             }
         }
 
-        public void Run2()
+        public void ReadAndSendMaps()
         {
             string filenameWaypoint = baseFilePath + "\\waypoints.txt";
             string filenameWaypointTable = baseFilePath + "\\waypointsTable.txt";
