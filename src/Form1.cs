@@ -61,7 +61,7 @@ namespace SWAMIHelper2
 
         private string baseUrlPath;
 
-        private byte[] lastIndex;
+        private byte[] lastCommand;
 
 
         private int percent_map = 0;
@@ -110,7 +110,7 @@ namespace SWAMIHelper2
         private StreamWriter sw;
         private bool isEnd = false;
 
-        private string[] allHoldsStr;
+        private string[] allHolesStr;
         private string[] allWaypointStr;
         private string[] allWaypointTableStr;
         private byte[] b;
@@ -343,8 +343,8 @@ namespace SWAMIHelper2
                         if (recv_byte[0] == (byte)Constant.HEADER1 && recv_byte[1] == (byte)Constant.HEADER2)
                         {
                             //comm receieved data
-                            int length = recv_byte[3];
-                            switch (length)
+                            int function = recv_byte[3];
+                            switch (function)
                             {
                                 case FUNCTION_START:
                                     break;
@@ -358,9 +358,9 @@ namespace SWAMIHelper2
                                 case FUNCTION_COURSE_HOLE:
                                     if (holeIndex == command.Holes.Count())
                                     {
-                                        byte[] b = Util.int2Byte(course_index);
+                                        byte[] courseIndexBytes = Util.int2Byte(course_index);
                                         byte[] end_bytes = Util.getCommandStr(5, FUNCTION_COURSE_COMMIT,
-                                        Encoding.GetEncoding("iso-8859-1").GetString(b));
+                                        Encoding.GetEncoding("iso-8859-1").GetString(courseIndexBytes));
                                         comm.Write(end_bytes, 0, end_bytes.Length);
                                         course_index += 1;
                                     }
@@ -375,7 +375,7 @@ namespace SWAMIHelper2
                                     //send next course;
                                     if (course_index < courses.Count())
                                     {
-                                        getCommands(courses[course_index]);
+                                        getCourseCommands(courses[course_index]);
                                         comm.Write(command.Header, 0, command.Header.Length);
                                     }
                                     else
@@ -610,9 +610,9 @@ namespace SWAMIHelper2
                     try
                     {
                         //if status
-                        if (lastIndex != null && lastIndex.Length > 4)
+                        if (lastCommand != null && lastCommand.Length > 4)
                         {
-                            switch (lastIndex[3])
+                            switch (lastCommand[3])
                             {
                                 case 0x31:
                                 case 0x32:
@@ -710,7 +710,7 @@ namespace SWAMIHelper2
                             }
                             comm.Write(bGpsValue, 0, bGpsValue.Length);
 
-                            lastIndex = bGpsValue;
+                            lastCommand = bGpsValue;
                             bGpsValue = null;
                         }
                     }
@@ -845,10 +845,10 @@ namespace SWAMIHelper2
                 StringBuilder builder = ReadMap.GetFileContent(filename);
                 String fileStr = builder.Replace("\r\n", "*").ToString();
                 builder.Clear();
-                this.allHoldsStr = fileStr.Split('*');
+                this.allHolesStr = fileStr.Split('*');
                 fileStr = null;
-                readAllHolds(allHoldsStr);
-                allHoldsStr = null;
+                readAllHoles(allHolesStr);
+                allHolesStr = null;
                 label1.Text = "Reading data ...";
                 builder = ReadMap.GetFileContent(filenameWaypoint);
                 fileStr = builder.Replace("\r\n", "*").ToString();
@@ -856,7 +856,7 @@ namespace SWAMIHelper2
                 this.allWaypointStr = fileStr.Split('*');
                 fileStr = null;
                 readAllWaypoint(allWaypointStr);
-                allHoldsStr = null;
+                allHolesStr = null;
                 builder = ReadMap.GetFileContent(filenameWaypointTable);
                 fileStr = builder.Replace("\r\n", "*").ToString();
                 builder.Clear();
@@ -867,7 +867,7 @@ namespace SWAMIHelper2
 
                 //step1 command
                 course_index = 0;
-                getCommands(courses[course_index]);
+                getCourseCommands(courses[course_index]);
                 comm.Write(command.Header, 0, command.Header.Length);
                 label1.Text = "Update Golf Course...";
             }
@@ -960,13 +960,13 @@ namespace SWAMIHelper2
                                     float.Parse(strs[j]);
                                 }
                                 holeName = strs[0];
-                                String[] b = new String[20];
+                                String[] headerValues = new String[20];
 
                                 for (int j = 1; j < 21; j++)
                                 {
-                                    b[j - 1] = strs[j];
+                                    headerValues[j - 1] = strs[j];
                                 }
-                                list.Add(b);
+                                list.Add(headerValues);
                             }
                             catch (Exception exp)
                             {
@@ -1003,12 +1003,12 @@ namespace SWAMIHelper2
             allWaypointsStr = null;
         }
         //get all
-        private void readAllHolds(String[] allHoldsStr)
+        private void readAllHoles(String[] allHolesStr)
         {
             String holeName = "";
             int index = 0;
             List<String[]> list = new List<String[]>();
-            int size = allHoldsStr.Count();
+            int size = allHolesStr.Count();
             String[] strs;
 
             for (int i = 0; i < size; i++)
@@ -1016,7 +1016,7 @@ namespace SWAMIHelper2
                 try
                 {
                     index++;
-                    strs = allHoldsStr[i].Split(',');
+                    strs = allHolesStr[i].Split(',');
                     if (strs.Count() > 0)
                     {
                         if (!strs[0].Equals(holeName))
@@ -1063,7 +1063,7 @@ namespace SWAMIHelper2
                 }
             }
             this.isEnd = true;
-            allHoldsStr = null;
+            allHolesStr = null;
             this.progressBar1.Value = 0;
         }
 
@@ -1210,7 +1210,7 @@ namespace SWAMIHelper2
             }
         }
 
-        private void getCommands(List<String[]> list)
+        private void getCourseCommands(List<String[]> list)
         {
             this.indexStr = Encoding.GetEncoding("iso-8859-1").GetString(Util.int2Byte(course_index + perSize));
             b = Encoding.GetEncoding("iso-8859-1").GetBytes(indexStr);
