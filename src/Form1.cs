@@ -359,7 +359,7 @@ namespace SWAMIHelper2
                                     if (holeIndex == command.Holes.Count())
                                     {
                                         byte[] courseIndexBytes = Util.int2Byte(course_index);
-                                        byte[] end_bytes = Util.getCommandStr(5, FUNCTION_COURSE_COMMIT,
+                                        byte[] end_bytes = Util.getCommandStr(Constant.COURSE_MAP_END_LENGTH, FUNCTION_COURSE_COMMIT,
                                         Encoding.GetEncoding("iso-8859-1").GetString(courseIndexBytes));
                                         comm.Write(end_bytes, 0, end_bytes.Length);
                                         course_index += 1;
@@ -381,7 +381,7 @@ namespace SWAMIHelper2
                                     else
                                     {
                                         System.Threading.Thread.Sleep(6000);
-                                        byte[] courseup_end_bytes = Util.getCommandStr(5, FUNCTION_COURSE_UPDATE_TRIGGER,
+                                        byte[] courseup_end_bytes = Util.getCommandStr(Constant.COURSE_AT_ALL_LENGTH, FUNCTION_COURSE_UPDATE_TRIGGER,
                                         (byte)0x20);
                                         comm.Write(courseup_end_bytes, 0, courseup_end_bytes.Length);
                                     }
@@ -401,7 +401,7 @@ namespace SWAMIHelper2
                                     //init gt data
                                     System.Threading.Thread.Sleep(6000);
                                     byte[] cleanByte = Util.int2Byte(0);
-                                    byte[] clean_bytes = Util.getCommandStr(5, FUNCTION_CLEAN_GT_DATA,
+                                    byte[] clean_bytes = Util.getCommandStr(Constant.WAYPOINT_CHECK_LENGTH, FUNCTION_CLEAN_GT_DATA,
                                         Encoding.GetEncoding("iso-8859-1").GetString(cleanByte));
                                     comm.Write(clean_bytes, 0, clean_bytes.Length);
                                     course_index = 0;
@@ -409,7 +409,7 @@ namespace SWAMIHelper2
                                     break;
 
                                 case FUNCTION_CLEAN_GT_DATA:
-                                    if (recv_byte[4] == 1 || recv_byte[4] == 2)
+                                    if (recv_byte[4] == Constant.CHECK_GT || recv_byte[4] == Constant.CHECK_HYBRID)
                                     {
                                         course_index = 0;
                                         getWaypointCommands(waypoints[course_index]);
@@ -429,7 +429,7 @@ namespace SWAMIHelper2
                                     if (holeIndex == command.Holes.Count())
                                     {
                                         byte[] waypointIndexBytes = Util.int2Byte(course_index);
-                                        byte[] waypoint_end_bytes = Util.getCommandStr(5, FUNCTION_WAYPOINT_COMMIT,
+                                        byte[] waypoint_end_bytes = Util.getCommandStr(Constant.WAYPOINT_MAP_END_LENGTH, FUNCTION_WAYPOINT_COMMIT,
                                         Encoding.GetEncoding("iso-8859-1").GetString(waypointIndexBytes));
                                         comm.Write(waypoint_end_bytes, 0, waypoint_end_bytes.Length);
                                         course_index += 1;
@@ -451,7 +451,7 @@ namespace SWAMIHelper2
                                     else
                                     {
                                         System.Threading.Thread.Sleep(6000);
-                                        byte[] waypointup_end_bytes = Util.getCommandStr(5, FUNCTION_WAYPOINT_UPDATE_TRIGGER,
+                                        byte[] waypointup_end_bytes = Util.getCommandStr(Constant.WAYPOINT_AT_ALL_LENGTH, FUNCTION_WAYPOINT_UPDATE_TRIGGER,
                                         (byte)0x20);
                                         comm.Write(waypointup_end_bytes, 0, waypointup_end_bytes.Length);
                                     }
@@ -498,7 +498,7 @@ namespace SWAMIHelper2
                                     else
                                     {
                                         System.Threading.Thread.Sleep(6000);
-                                        byte[] tableup_end_bytes = Util.getCommandStr(5, FUNCTION_WAYPOINTTABLE_UPDATE_TRIGGER,
+                                        byte[] tableup_end_bytes = Util.getCommandStr(Constant.WAYPOINTTABLE_AT_ALL_LENGTH, FUNCTION_WAYPOINTTABLE_UPDATE_TRIGGER,
                                         (byte)0x20);
                                         comm.Write(tableup_end_bytes, 0, tableup_end_bytes.Length);
                                     }
@@ -614,10 +614,10 @@ namespace SWAMIHelper2
                         {
                             switch (lastCommand[3])
                             {
-                                case 0x31:
-                                case 0x32:
-                                case 0x33:
-                                case 0x34:
+                                case FUNCTION_COURSE_HEADER:
+                                case FUNCTION_COURSE_HOLE:
+                                case FUNCTION_COURSE_COMMIT:
+                                case FUNCTION_COURSE_UPDATE_TRIGGER:
                                     socketSend("AA730433000055");
                                     break;
                             }
@@ -779,7 +779,7 @@ namespace SWAMIHelper2
                         comm.Open();
                         label3.Text = "com open";
                         int comportInt = int.Parse(oldCom.Substring(3, oldCom.Length - 3));
-                        byte[] black ={0xaa, 0x73, 0x04, 0x30, 0x00, 0x04, 0x55};
+                        byte[] black ={0xaa, 0x73, 0x04, (byte)FUNCTION_START, 0x00, 0x04, 0x55};
                         byte[] bytes = black;
                         bytes[4] = (byte)comportInt;
                         comm.Write(bytes, 0, bytes.Length);
@@ -1085,7 +1085,7 @@ namespace SWAMIHelper2
                 x = x + 1;
 
             }
-            command.Holes.Add(Util.getCommandStr((4 * x + 3), FUNCTION_WAYPOINTTABLE_SEND, holes));
+            command.Holes.Add(Util.getCommandStr((Constant.WAYPOINT_LOCATION_LENGTH * x + 3), FUNCTION_WAYPOINTTABLE_SEND, holes));
 
         }
 
@@ -1102,7 +1102,7 @@ namespace SWAMIHelper2
             index = Util.float2byteStr(float.Parse(list[0][18])) + Util.float2byteStr(float.Parse(list[0][19]));
             parStr = Encoding.GetEncoding("iso-8859-1").GetString(waypointNumPerHole);
             header = parStr + index;
-            command.Header = Util.getCommandStr(29, FUNCTION_WAYPOINT_HEADER, header);
+            command.Header = Util.getCommandStr(Constant.WAYPOINT_HEADER_LENGTH, FUNCTION_WAYPOINT_HEADER, header);
             command.Holes.Clear();
             //waypoint table
             byte[] byHoleType = new byte[1];
@@ -1198,7 +1198,7 @@ namespace SWAMIHelper2
                 isTrigger = true;
                 if (i % 10 == 0)
                 {
-                    command.Holes.Add(Util.getCommandStr((5 * x + 3), FUNCTION_WAYPOINT_SEND, holes));
+                    command.Holes.Add(Util.getCommandStr((Constant.WAYPOINT_HOLE_LENGTH * x + 3), FUNCTION_WAYPOINT_SEND, holes));
                     holes = "";
                     x = 0;
                     isTrigger = false;
@@ -1206,7 +1206,7 @@ namespace SWAMIHelper2
             }
             if (isTrigger)
             {
-                command.Holes.Add(Util.getCommandStr((5 * x + 3), FUNCTION_WAYPOINT_SEND, holes));
+                command.Holes.Add(Util.getCommandStr((Constant.WAYPOINT_HOLE_LENGTH * x + 3), FUNCTION_WAYPOINT_SEND, holes));
             }
         }
 
@@ -1215,7 +1215,7 @@ namespace SWAMIHelper2
             this.indexStr = Encoding.GetEncoding("iso-8859-1").GetString(Util.int2Byte(course_index + perSize));
             b = Encoding.GetEncoding("iso-8859-1").GetBytes(indexStr);
             header = indexStr + list[0][0] + list[0][1];
-            command.Header = Util.getCommandStr(25, FUNCTION_COURSE_HEADER, header);
+            command.Header = Util.getCommandStr(Constant.COURSE_MAP_HEADER_LENGTH, FUNCTION_COURSE_HEADER, header);
             command.Holes.Clear();
             int size = list.Count;
             //Holes fill to 18
@@ -1256,7 +1256,7 @@ namespace SWAMIHelper2
                     Util.float2byteStr(float.Parse(list[i][7])) +
                     Util.float2byteStr(float.Parse(list[i][8]));
 
-                    command.Holes.Add(Util.getCommandStr(56, FUNCTION_COURSE_HOLE, holes));
+                    command.Holes.Add(Util.getCommandStr(Constant.COURSE_MAP_HOLE_LENGTH, FUNCTION_COURSE_HOLE, holes));
                 }
             }
         }

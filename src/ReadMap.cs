@@ -77,10 +77,10 @@ namespace SWAMIHelper2
         {
             System.Text.StringBuilder fileContent = new System.Text.StringBuilder();
             IntPtr pFile = CreateFile(path, GENERIC_READ, FileShare.ReadWrite, IntPtr.Zero
-                        , FileMode.Open, 0x08000000 | 0x80, IntPtr.Zero);
+                        , FileMode.Open, FILE_FLAG_SEQUENTIAL_SCAN | FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
             // CreateFile returns INVALID_HANDLE_VALUE (-1) on failure. In that case the method
             // returns an empty builder.
-            if (-1 != (int)pFile)
+            if (INVALID_HANDLE_VALUE != (int)pFile)
             {
                 // Maximum size 0 and 0 maps the whole current file. The mapping is created
                 // read-only, matching the read access requested from CreateFile.
