@@ -113,7 +113,6 @@ namespace SWAMIHelper2
         private string[] allHolesStr;
         private string[] allWaypointStr;
         private string[] allWaypointTableStr;
-        private byte[] b;
 
         public Form1()
         {
@@ -326,7 +325,7 @@ namespace SWAMIHelper2
                         if (com > 0)
                         {
                             isComRecPortName = true;
-                            portName = "COM" + Convert.ToInt32(recv.Substring(8, 2), 16);
+                            portName = "COM" + com;
                             if (recv.Length == 15)
                             {
                                 isBoot = true;
@@ -779,8 +778,7 @@ namespace SWAMIHelper2
                         comm.Open();
                         label3.Text = "com open";
                         int comportInt = int.Parse(oldCom.Substring(3, oldCom.Length - 3));
-                        byte[] black ={0xaa, 0x73, 0x04, (byte)FUNCTION_START, 0x00, 0x04, 0x55};
-                        byte[] bytes = black;
+                        byte[] bytes ={0xaa, 0x73, 0x04, (byte)FUNCTION_START, 0x00, 0x04, 0x55};
                         bytes[4] = (byte)comportInt;
                         comm.Write(bytes, 0, bytes.Length);
                         System.Threading.Thread.Sleep(1000);
@@ -884,7 +882,6 @@ namespace SWAMIHelper2
             int size = waypointTableStr.Count();
             String[] strs;
             long waypointSize = 0;
-            String errorMsg = "";
             int m = 0;
             for (int i = 0; i < size; i++)
             {
@@ -1069,14 +1066,11 @@ namespace SWAMIHelper2
 
         private void getwaypointTableCommands(List<String> list)
         {
-            bool isTrigger = false;
             int x = 0;
             this.holes = "";
             command.Holes.Clear();
             this.courseCount += list.Count();
             //waypoint table
-            byte[] holebytes = new byte[1];
-            string holestrs = "";
             for (int i = 0; i < list.Count(); i++)
             {
                 this.locationStr = Encoding.GetEncoding("iso-8859-1").GetString(Util.long2Byte(long.Parse(list[i])));
@@ -1213,7 +1207,6 @@ namespace SWAMIHelper2
         private void getCourseCommands(List<String[]> list)
         {
             this.indexStr = Encoding.GetEncoding("iso-8859-1").GetString(Util.int2Byte(course_index + perSize));
-            b = Encoding.GetEncoding("iso-8859-1").GetBytes(indexStr);
             header = indexStr + list[0][0] + list[0][1];
             command.Header = Util.getCommandStr(Constant.COURSE_MAP_HEADER_LENGTH, FUNCTION_COURSE_HEADER, header);
             command.Holes.Clear();
@@ -1232,7 +1225,7 @@ namespace SWAMIHelper2
                 {
                     list[i][2] = "0";
                 }
-                this.parbyte[0] = (byte)(byte.Parse(list[i][2]));
+                this.parbyte[0] = byte.Parse(list[i][2]);
 
                 parStr = Encoding.GetEncoding("iso-8859-1").GetString(this.parbyte);
                 if (i % 2 == 0)
